@@ -22,9 +22,10 @@ namespace CyteVo.Licensing
             string first = "";
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
             {
-                byte[] addr = ni.GetPhysicalAddress().GetAddressBytes();
-                if (addr.Length != 6) continue;
-                string mac = ni.GetPhysicalAddress().ToString().ToUpperInvariant();
+                PhysicalAddress addr = ni.GetPhysicalAddress();
+                if (addr.GetAddressBytes().Length != 6) continue;
+                // Already 12 uppercase hex digits with no separators.
+                string mac = addr.ToString();
                 if (ni.Name == "eth0") return mac;
                 if (first.Length == 0 && ni.OperationalStatus == OperationalStatus.Up
                     && ni.NetworkInterfaceType != NetworkInterfaceType.Loopback) first = mac;
