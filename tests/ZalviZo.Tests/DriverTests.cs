@@ -9,13 +9,6 @@ namespace ZalviZo.Tests
     // The driver's jobs, through EntryPoint and the host stand-in.
     public class DriverTests
     {
-        private static List<string> Setup(DispatchingDeviceController c, string item, string value)
-        {
-            Dictionary<string, string> v = new Dictionary<string, string>();
-            v[item] = value;
-            return c.Root.Configuration.Apply(v);
-        }
-
         [Fact]
         public void StartShowsProcessorIdAndCreatesTheValidKeysFile()
         {
@@ -32,8 +25,8 @@ namespace ZalviZo.Tests
         public void RejectedKeysGiveTheSetupErrorAndClearForgetsThem()
         {
             DispatchingDeviceController c = Host.Start();
-            Setup(c, "DebugOn", "on");
-            List<string> errors = Setup(c, "OfflineKeys", "NOT-A-KEY, 00007-ABCDE-FGHJK-MNPQR-STVWX");
+            Host.Setup(c, "DebugOn", "on");
+            List<string> errors = Host.Setup(c, "OfflineKeys", "NOT-A-KEY, 00007-ABCDE-FGHJK-MNPQR-STVWX");
             Assert.Single(errors);
             Assert.StartsWith("2 of the keys entered are not valid for this processor (Processor ID "
                 + FfLicense.ProcessorId(FfLicense.ProcessorMac()) + ")", errors[0]);
@@ -48,11 +41,11 @@ namespace ZalviZo.Tests
         {
             DispatchingDeviceController c = Host.Start();
             string file = Path.Combine(FfWake.Dirs[0], "ix_c3d5.dat");
-            Assert.Empty(Setup(c, "OfflineKeys", "server=https://localhost:2/"));
+            Assert.Empty(Host.Setup(c, "OfflineKeys", "server=https://localhost:2/"));
             Assert.Equal("https://localhost:2", File.ReadAllText(file));
-            Setup(c, "OfflineKeys", "server=http://localhost:3");
+            Host.Setup(c, "OfflineKeys", "server=http://localhost:3");
             Assert.Equal("https://localhost:2", File.ReadAllText(file));
-            Setup(c, "OfflineKeys", "server=default");
+            Host.Setup(c, "OfflineKeys", "server=default");
             Assert.False(File.Exists(file));
             // Back to this machine's address before the check runs.
             c.Command("setserver", Host.Server);
@@ -76,7 +69,7 @@ namespace ZalviZo.Tests
             c.Command("extension:doCommand", "command:runreport");
             Assert.Contains("Turn on Debug mode in setup first", Host.Page(c));
             Assert.DoesNotContain("action=\"command:runreport\"", Host.Page(c));
-            Setup(c, "DebugOn", "on");
+            Host.Setup(c, "DebugOn", "on");
             Assert.Contains("action=\"command:runreport\"", Host.Page(c));
             c.Command("extension:doCommand", "command:runreport");
             Assert.True(Host.WaitFor(() => Host.Page(c).Contains("Report saved on the processor but not sent: "), 60), Host.Page(c));
@@ -92,7 +85,7 @@ namespace ZalviZo.Tests
         public void DriverRequestIsAcknowledgedAndTheManagerBeats()
         {
             DispatchingDeviceController c = Host.Start();
-            Setup(c, "DebugOn", "on");
+            Host.Setup(c, "DebugOn", "on");
             FfWake.Request("Test driver");
             long asked = FfWake.ReadRequest().Ticks;
             Assert.True(Host.WaitFor(() => FfWake.ReadAck() != null && FfWake.ReadAck().RequestTicks == asked, 40));

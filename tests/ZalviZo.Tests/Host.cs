@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Crestron.DeviceDrivers.SDK;
@@ -35,6 +36,14 @@ namespace ZalviZo.Tests
                 File.WriteAllText(Path.Combine(dir, "ix_c3d5.dat"), Server);
             }
             return (DispatchingDeviceController)new EntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs());
+        }
+
+        // Setup's Apply of one item, as the host takes it; the errors it gives.
+        public static List<string> Setup(DispatchingDeviceController c, string item, string value)
+        {
+            Dictionary<string, string> v = new Dictionary<string, string>();
+            v[item] = value;
+            return c.Root.Configuration.Apply(v);
         }
 
         public static string Page(DispatchingDeviceController c)

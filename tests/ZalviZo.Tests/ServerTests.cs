@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using Crestron.DeviceDrivers.SDK;
@@ -24,9 +23,7 @@ namespace ZalviZo.Tests
         public void ReportIsSentAndKeptByTheServer()
         {
             DispatchingDeviceController c = Host.Start();
-            Dictionary<string, string> debug = new Dictionary<string, string>();
-            debug["DebugOn"] = "on";
-            c.Root.Configuration.Apply(debug);
+            Host.Setup(c, "DebugOn", "on");
             c.Command("extension:doCommand", "command:runreport");
             Assert.True(Host.WaitFor(() => Host.Page(c).Contains("Sent to CyteVo. Report number "), 60), Host.Page(c));
             string n = Regex.Match(Host.Page(c), "Report number ([0-9]+)\\. ").Groups[1].Value;
