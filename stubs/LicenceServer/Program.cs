@@ -1,5 +1,5 @@
 // Stand-in for CyteVo's licence server, which can't be had here. It speaks the protocol in
-// shared/DESIGN.md over HTTPS on localhost. As a licence server stand-in it always refuses: every
+// README.md over HTTPS on localhost. As a licence server stand-in it always refuses: every
 // Processor ID is answered "registered=no", with no keys. Reports are kept, one file each.
 // Usage: LicenceServer [port] [folder]; the folder holds localhost.crt and localhost.key (made by
 // the scripts with openssl) and reports/.
