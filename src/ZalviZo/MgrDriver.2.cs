@@ -34,6 +34,7 @@ namespace ZalviZo
 
         private Timer _linkTimer;
         private bool _linkBusy;
+        private bool _linkAgain;                                  // the address changed: check it as soon as a running check ends
         private const string DefaultServerUrl = "https://license.lanroza.com";
         private const string ServerOverrideFile = "ix_c3d5.dat";  // admin's custom server address
         private const string BlockedFile = "ix_d4e6.dat";         // when online checks first failed in this chain of problems
@@ -431,6 +432,7 @@ namespace ZalviZo
                 Log("Licence check address changed");
             }
             SetLinkStatus("Address changed, checking now...");
+            lock (_lock) { _linkAgain = true; }
             ScheduleLink(3000);
         }
 
@@ -484,7 +486,7 @@ namespace ZalviZo
 
         private void StartReport()
         {
-            bool again;
+            bool again = false;
             lock (_lock)
             {
                 // With debug off, only the status text changes and no report is queued.
@@ -494,15 +496,15 @@ namespace ZalviZo
                     // A second request while a report is running is dropped.
                     if (_reportBusy) return;
                     _reportBusy = true;
+                    again = true;
                     _reportStatus = "Running the report...";
                 }
             }
             bool a;
             lock (_lock) { a = _attached; }
             Rebuild(a);                      // the button disappears while this runs
-            // Re-reads the busy flag so a request refused because debug was off does not queue a
-            // report.
-            lock (_lock) { again = _reportBusy; }
+            // Only the request that took the busy flag queues a report; one refused because debug
+            // was off does not, even while an earlier report still runs.
             if (!again) return;
             // The report runs on a pool thread, so setup and the command callback return at once.
             ThreadPool.QueueUserWorkItem(delegate { RunReport(); });
@@ -656,6 +658,7 @@ namespace ZalviZo
                 // to the next check.
                 if (_linkBusy) return;                      // never two checks at once
                 _linkBusy = true;
+                _linkAgain = false;
                 url = _serverUrl;
             }
             // Starts at the retry interval so that any return or exception before a successful
@@ -746,7 +749,9 @@ namespace ZalviZo
             }
             finally
             {
-                lock (_lock) { _linkBusy = false; }
+                // An address changed while this check ran is checked in 3 seconds, as its own
+                // timer fired while this check was busy or is replaced here.
+                lock (_lock) { _linkBusy = false; if (_linkAgain) next = 3000; }
                 // Rescheduling sits in finally, so every path, including the early returns and
                 // exceptions, arms the next check. The default is RetryMs (2 minutes); only a
                 // successful check raises it to the hourly or fast interval.

@@ -138,8 +138,9 @@ namespace ZalviZo
             s.Add("User", Environment.UserName);
             s.Add("Processors", Environment.ProcessorCount.ToString());
             s.Add("UTC now", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"));
-            // TickCount is in milliseconds, so 90000 becomes 1 minute through integer division.
-            s.Add("Uptime (min)", (Environment.TickCount / 60000).ToString());
+            // TickCount64 is in milliseconds and does not wrap after 24.9 days like TickCount, so
+            // 90000 becomes 1 minute through integer division.
+            s.Add("Uptime (min)", (Environment.TickCount64 / 60000).ToString());
             s.Add("Current folder", Environment.CurrentDirectory);
             s.Add("Driver folder", AppDomain.CurrentDomain.BaseDirectory);
         }
