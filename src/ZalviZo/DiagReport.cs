@@ -184,18 +184,18 @@ namespace ZalviZo
 
             // Loaded assemblies (other than the system ones), so a support report shows which drivers exist.
             body.Append("\n== Loaded drivers and libraries (other than the system) ==\n");
-            int shown2 = 0;
+            int systemAssemblies = 0;
             foreach (System.Reflection.Assembly asm in AppDomain.CurrentDomain.GetAssemblies())
             {
                 string nm = asm.GetName().Name;
                 if (nm.StartsWith("System") || nm.StartsWith("mscorlib") || nm.StartsWith("Microsoft")
-                    || nm.StartsWith("Mono") || nm.StartsWith("netstandard")) { shown2++; continue; }
+                    || nm.StartsWith("Mono") || nm.StartsWith("netstandard")) { systemAssemblies++; continue; }
                 // Location can throw, so a failure leaves it blank rather than stopping the
                 // listing.
                 string loc = ""; try { loc = asm.IsDynamic ? "(dynamic)" : asm.Location; } catch (Exception) { }
                 body.Append(nm).Append(' ').Append(asm.GetName().Version).Append(' ').Append(loc).Append('\n');
             }
-            body.Append("(plus ").Append(shown2).Append(" system assemblies)\n");
+            body.Append("(plus ").Append(systemAssemblies).Append(" system assemblies)\n");
 
             // Findings.
             if (d.ProcessorId.Length == 0) find("ISSUE", "The processor's network address cannot be read, so no Processor ID and no licence checks.");

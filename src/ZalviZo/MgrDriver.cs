@@ -578,11 +578,11 @@ namespace ZalviZo
             // 1) The report command and the extension command executor
             try
             {
-                DriverEntityCommandDefinition def1 =
+                DriverEntityCommandDefinition reportDef =
                     new DriverEntityCommandDefinition(new Dictionary<string, DriverEntityParameterDefinition>(),
                         null, null, new DriverEntityLocalizedString("Run report", null));
-                DelegateCommandInstance r1 = new DelegateCommandInstance(
-                    "runreport", def1,
+                DelegateCommandInstance reportCmd = new DelegateCommandInstance(
+                    "runreport", reportDef,
                     new DriverEntityCommandMetadata(true, false),
                     delegate(string commandId, object instance, IDictionary<string, DriverEntityValue> args,
                         EntityTypeLookup typeLookup, Action<DriverEntityCommandResult> resultCallback)
@@ -591,7 +591,7 @@ namespace ZalviZo
                         catch (Exception) { }
                         if (resultCallback != null) resultCallback(DriverEntityCommandResult.Completed);
                     }, new string[0]);
-                this.AddCommand(this, "runreport", r1);
+                this.AddCommand(this, "runreport", reportCmd);
 
                 // Routes the UI button action "command:runreport" to the command registered above.
                 this.AddCommand(this, "extension:doCommand", new ExtensionDoCommandExecutor((Func<string, BoundItem<CommandInstance>>)this.GetCommand, _loggerObj));
@@ -906,12 +906,12 @@ namespace ZalviZo
 
         private static string Card(string id, string title, string value)
         {
-            // Titles and values go through X so that text such as error messages cannot break the
-            // XML attributes.
-            return "<textdisplay id=\"" + id + "\" title=\"" + X(title) + "\" line1label=\"" + X(value) + "\"/>";
+            // Titles and values go through XmlEscape so that text such as error messages cannot
+            // break the XML attributes.
+            return "<textdisplay id=\"" + id + "\" title=\"" + XmlEscape(title) + "\" line1label=\"" + XmlEscape(value) + "\"/>";
         }
 
-        private static string X(string t)
+        private static string XmlEscape(string t)
         {
             // The ampersand is replaced first so the entities added after it are not escaped a
             // second time.

@@ -81,7 +81,7 @@ namespace ZalviZo
 
             // Each probe runs inside Safe, so one failing probe adds an error row instead of
             // ending the whole report.
-            sections.Add(Safe("System", delegate(Section s) { System_(s); }));
+            sections.Add(Safe("System", delegate(Section s) { SystemInfo(s); }));
             sections.Add(Safe("Network adapters", delegate(Section s) { Adapters(s); }));
             sections.Add(Safe("Identity files", delegate(Section s) { IdentityFiles(s); }));
             sections.Add(Safe("Environment", delegate(Section s) { EnvironmentVars(s); }));
@@ -129,7 +129,7 @@ namespace ZalviZo
             return s;
         }
 
-        private static void System_(Section s)
+        private static void SystemInfo(Section s)
         {
             s.Add("Machine name", Environment.MachineName);
             s.Add("OS", Environment.OSVersion.ToString());
