@@ -594,7 +594,7 @@ namespace ZalviZo
                 this.AddCommand(this, "runreport", reportCmd);
 
                 // Routes the UI button action "command:runreport" to the command registered above.
-                this.AddCommand(this, "extension:doCommand", new ExtensionDoCommandExecutor((Func<string, BoundItem<CommandInstance>>)this.GetCommand, _loggerObj));
+                this.AddCommand(this, "extension:doCommand", new ExtensionDoCommandExecutor(this.GetCommand, _loggerObj));
 
             }
             catch (Exception e)
